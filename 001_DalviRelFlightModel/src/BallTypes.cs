@@ -1,3 +1,5 @@
+using System.Numerics;
+
 namespace DalviRel.FlightModel
 {
     public enum BALL_TYPE
