@@ -121,11 +121,9 @@ namespace EltaZa.LightingControl
             switch (transition)
             {
                 case LightingTransition.Instant:
-                    SendString("\x14" + "8704" + "02" + "02" + "FF" + "2052" + "\r");
-                    return true;
+                    return SendString("\x14" + "8704" + "02" + "02" + "FF" + "2052" + "\r");
                 case LightingTransition.LinearDim:
-                    SendString("\x14" + "8704" + "02" + "0C" + "FF" + "2048" + "\r");
-                    return true;
+                    return SendString("\x14" + "8704" + "02" + "0C" + "FF" + "2048" + "\r");
                 default:
                     throw new NotImplementedException("Transition not implemented.");
             }
@@ -237,7 +235,7 @@ namespace EltaZa.LightingControl
             if (String.IsNullOrEmpty(comPortName))
             {
                 // Rejects null and empty names before ComPort changes, so the old port stays set.
-                throw new ArgumentException("Must specify a valid com port: '{0}'", comPortName);
+                throw new ArgumentException(String.Format("Must specify a valid com port: '{0}'", comPortName));
             }
             ComPort = comPortName;
             // Connect never throws for an unreachable port; check IsConnected and LastError
@@ -284,8 +282,8 @@ namespace EltaZa.LightingControl
             {
                 return false;
             }
-            // Stamped before the wait and the write, and stored in finally even when the write
-            // fails, so a failed command still spaces out the next one.
+            // Stamped again after the wait, before the write, and stored in finally even when the
+            // write fails, so a failed command still spaces out the next one.
             DateTime commandTime = DateTime.Now;
             try
             {
@@ -298,6 +296,7 @@ namespace EltaZa.LightingControl
                         Thread.Sleep(CommandMinimumTimePeriod - timePassedSinceLastCommand);
                     }
                 }
+                commandTime = DateTime.Now;
                 try
                 {
                     // The port is opened and closed for every command, so no handle stays open
