@@ -82,14 +82,15 @@ namespace Tests
             foreach (var row in table)
             {
                 var control = new LightingControl();
+                int seen = PimLines().Length;
                 control.Connect(port);
                 var triggers = new List<string>();
                 control.TriggerEnabledChanged += (sender, args) => triggers.Add(row.name + ": " + args.TriggerId + " " + args.Enabled);
-                int seen = PimLinesAfter(0, 0).Length;
 
                 Assert.True(row.call(control), row.name);
 
-                Assert.Equal(new[] { row.name + ": PA " + row.packet }, PimLinesAfter(seen, 1).Select(line => row.name + ": " + line));
+                var expectedLines = new[] { row.name + ": PA 87040203FF2051", row.name + ": PA " + row.packet };
+                Assert.Equal(expectedLines, PimLinesAfter(seen, 2).Select(line => row.name + ": " + line));
                 var expected = row.trigger == 0 ? new string[0] : new[] { row.name + ": " + row.trigger + " " + row.enabled };
                 Assert.Equal(expected, triggers);
                 Assert.Null(control.LastError);
