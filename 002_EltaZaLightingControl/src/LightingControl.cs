@@ -78,7 +78,7 @@ namespace EltaZa.LightingControl
         }
         
         private readonly TimeSpan CommandMinimumTimePeriod = TimeSpan.FromMilliseconds(1000);
-        private readonly TimeSpan _syncTimeout = TimeSpan.FromSeconds(SerialReadWriteTimeoutMs);
+        private readonly TimeSpan _syncTimeout = TimeSpan.FromMilliseconds(SerialReadWriteTimeoutMs);
         private readonly object _syncRoot = new object();
         #endregion
 
