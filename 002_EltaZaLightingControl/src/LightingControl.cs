@@ -182,7 +182,7 @@ namespace EltaZa.LightingControl
             }
             try
             {
-                var ev = new ManualResetEvent(false);
+                using var ev = new ManualResetEvent(false);
 
                 using(SerialPort port = CreateSerialPort(ComPort))
                 {
