@@ -130,8 +130,7 @@ namespace EltaZa.LightingControl
         } 
         public bool LightsDimToPercentage(uint dimPercentage)
         {
-            string data = GetDimCommandString(dimPercentage);
-            return SendString(data);
+            return SendString(GetDimCommandString(dimPercentage));
         }
 
         public bool ToggleTrigger1(bool enabled)
