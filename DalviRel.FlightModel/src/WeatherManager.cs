@@ -216,9 +216,7 @@ namespace DalviRel.FlightModel
         {
             // Takes the number from the member name by dropping its first letter, so p10 gives 10
             // and p100 gives 100; a member named any other way makes int.Parse throw.
-            int nHumidity = int.Parse(humid.ToString().Remove(0, 1));
-
-            Set_Humidity(nHumidity);
+            Set_Humidity(int.Parse(humid.ToString().Remove(0, 1)));
 
             CBallFlightManager.GetInstance().SetWeather(Altitude
                 , Temperature
